@@ -1,0 +1,10 @@
+namespace Xamarin.Essentials.Implementation
+{
+    /// <summary>
+    /// No members here, so creating an instance exposes no application details.
+    /// </summary>
+    public class AppInfoImplementation
+    {
+        public AppInfoImplementation() { }
+    }
+}

@@ -1,0 +1,15 @@
+using Xamarin.CommunityToolkit.Extensions;
+
+namespace CallaVik.Model
+{
+	/// <summary>
+	/// The kinds of animation an element can run.
+	/// </summary>
+	public enum AnimationMode
+	{
+		RelRotateTo,
+		FadeTo,
+		TranslateTo,
+		ScaleTo
+	}
+}

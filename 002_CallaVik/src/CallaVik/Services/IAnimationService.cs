@@ -1,0 +1,23 @@
+using CallaVik.Model;
+using System;
+using System.Collections.Generic;
+
+namespace CallaVik.Services
+{
+    /// <summary>
+    /// Registered controllers are kept in AnimationControllers.
+    /// </summary>
+    public interface IAnimationService
+    {
+        List<AnimationController> AnimationControllers { get; set; }
+
+        event EventHandler<AnimationController> RegisterAnimation;
+
+        void RegisterForAnimation(AnimationController animationController);
+
+        /// <summary>
+        /// Despite its name, the parameter is a controller, not a string.
+        /// </summary>
+        void SendStartAnimation(AnimationController elementName);
+    }
+}
