@@ -1,4 +1,3 @@
-using Xamarin.CommunityToolkit.Extensions;
 
 namespace CallaVik.Model
 {

@@ -3,7 +3,6 @@ using System.Collections.ObjectModel;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 using System.Linq;
-using Xamarin.CommunityToolkit.Extensions;
 using CallaVik.Services;
 using CallaVik.Model;
 using ZalteVo.Services;
@@ -105,11 +104,11 @@ namespace CallaVik.Templates
             BluetoothIsScanning = scan;
             if (BluetoothIsScanning)
             {
-                AnimationService.SendStartAnimation(new AnimationController { ElementName = "ClickConnectBT", Mode = Mode.Start });
+                AnimationService.SendStartAnimation(new AnimationController { ElementName = "ClickConnectBT", Mode = Model.Mode.Start });
             }
             else
             {
-                AnimationService.SendStartAnimation(new AnimationController { ElementName = "ClickConnectBT", Mode = Mode.Stop });
+                AnimationService.SendStartAnimation(new AnimationController { ElementName = "ClickConnectBT", Mode = Model.Mode.Stop });
             }
         }
 
@@ -181,7 +180,7 @@ namespace CallaVik.Templates
 
             BluetoothDeviceListVisible = false;
             BluetoothService.StopScanDevice();
-            AnimationService.SendStartAnimation(new AnimationController { ElementName = "AnimateBTConnected", Mode = Mode.Start, RequestAccess = shoulRequestAccess });
+            AnimationService.SendStartAnimation(new AnimationController { ElementName = "AnimateBTConnected", Mode = Model.Mode.Start, RequestAccess = shoulRequestAccess });
         }
 
         async void ExecuteSelectedDevice(BluetoothPeripheral selectedDivice)

@@ -1,5 +1,4 @@
 using CallaVik.Controls;
-using CallaVik.Managers;
 using ZalteVo.Model;
 using System;
 using System.Collections.Generic;

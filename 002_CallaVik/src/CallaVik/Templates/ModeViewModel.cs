@@ -2,10 +2,8 @@ using System;
 using System.Linq;
 using CallaVik.Controls;
 using CallaVik.Services;
-using CallaVik.Utility;
 using ZalteVo.Model;
 using Xamarin.Forms;
-using Xamarin.CommunityToolkit.Markup;
 using System.Threading;
 using System.Threading.Tasks;
 

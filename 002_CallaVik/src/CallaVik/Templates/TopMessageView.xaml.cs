@@ -6,7 +6,6 @@ using Xamarin.Forms.Xaml;
 using CallaVik.Services;
 using Xamarin.Essentials;
 using CallaVik.ViewModels;
-using CallaVik.Pages;
 
 using System.Resources;
 
@@ -98,7 +97,7 @@ namespace CallaVik.Templates
                         }
                     }
                     IsVisible = true;
-                    await TranslateTo(0, TranslationY, 250);
+                    await this.TranslateTo(0, TranslationY, 250);
 
                 });
             }
@@ -109,7 +108,7 @@ namespace CallaVik.Templates
         }
         async Task AnimateClose()
         {
-            await TranslateTo(400, TranslationY, 250);
+            await this.TranslateTo(400, TranslationY, 250);
             IsVisible = false;
             TimerOutTimer?.Change(-1, -1);
         }

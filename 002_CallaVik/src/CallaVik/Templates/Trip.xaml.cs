@@ -1,13 +1,10 @@
 using ZalteVo.RESX;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using ZalteVo.Models.BLE;
 using System;
 using CallaVik.Enums;
 using Shiny;
 using System.Reactive.Linq;
-using Xamarin.CommunityToolkit.UI.Views.Options;
-using Xamarin.CommunityToolkit.Extensions;
 using Shiny.Notifications;
 using Shiny.Locations;
 using Shiny.BluetoothLE;

@@ -3,7 +3,6 @@ using CallaVik.ViewModels;
 using Shiny;
 using CallaVik.Const;
 using Xamarin.Forms;
-using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
 using Xamarin.Forms.Xaml;
 
 namespace CallaVik.Views

@@ -56,7 +56,7 @@ namespace ZalteVo.Model
         public bool Aktiv { get; set; }
         public bool Speed { get; set; }
         public bool Visible { get; set; }
-        public ModeInfoModel(int index, int commandIndex, string title, bool speed, bool visible, bool aktiv)
+        public ModeInfoModel(int index, int commandIndex, string title, bool speed, bool visible, bool aktiv = false)
         {
             Index = index;
             CommandIndex = commandIndex;

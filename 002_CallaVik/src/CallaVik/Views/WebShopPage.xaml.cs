@@ -1,17 +1,18 @@
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
-namespace CallaVik.Templates
+namespace CallaVik.Views
 {
     [XamlCompilation(XamlCompilationOptions.Compile)]
-    public partial class Mode : ContentView
+    public partial class WebShopPage : ContentPage
     {
         /// <summary>
-        /// Switch bindings resolve via a ModeViewModel ancestor, not the inherited BindingContext.
+        /// Shows the page at url in the web view.
         /// </summary>
-        public Mode()
+        public WebShopPage(string url)
         {
             InitializeComponent();
+            webView.Source = url;
         }
     }
 }
