@@ -16,6 +16,7 @@ using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Xamarin.CommunityToolkit.Effects;
@@ -28,6 +29,7 @@ namespace Phone
     public class Phone
     {
         static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
+        static readonly Regex OneLine = new Regex(@"\s*\n\s*");
         static readonly FieldInfo TappedField =
             typeof(TapGestureRecognizer).GetField("Tapped", BindingFlags.Instance | BindingFlags.NonPublic);
         static Phone current;
@@ -37,6 +39,7 @@ namespace Phone
         readonly Dictionary<CollectionView, ItemViews> itemViews = new Dictionary<CollectionView, ItemViews>();
         List<Target> lastTargets = new List<Target>();
         Application app;
+        Page shownTop;
 
         Phone() { }
 
@@ -45,16 +48,26 @@ namespace Phone
         {
             if (current != null)
                 return current;
+            // The phone's language is English (US).
+            CultureInfo.DefaultThreadCurrentCulture = CultureInfo.DefaultThreadCurrentUICulture = new CultureInfo("en-US");
             var phone = new Phone();
             Device.PlatformServices = new PlatformServices(phone.loop);
             Device.Info = new PhoneScreen();
             Device.SetIdiom(TargetIdiom.Phone);
             DependencyService.RegisterSingleton<ISystemResourcesProvider>(new SystemResources());
-            MessagingCenter.Subscribe<Page, AlertArguments>(phone, Page.AlertSignalName, (p, a) => phone.dialogs.Add(a));
-            MessagingCenter.Subscribe<Page, PromptArguments>(phone, Page.PromptSignalName, (p, a) => phone.dialogs.Add(a));
-            MessagingCenter.Subscribe<Page, ActionSheetArguments>(phone, Page.ActionSheetSignalName, (p, a) => phone.dialogs.Add(a));
+            MessagingCenter.Subscribe<Page, AlertArguments>(phone, Page.AlertSignalName, (p, a) => phone.Open(a));
+            MessagingCenter.Subscribe<Page, PromptArguments>(phone, Page.PromptSignalName, (p, a) => phone.Open(a));
+            MessagingCenter.Subscribe<Page, ActionSheetArguments>(phone, Page.ActionSheetSignalName, (p, a) => phone.Open(a));
             current = phone;
             return phone;
+        }
+
+        void Open(object dialog)
+        {
+            if (loop.IsMainThread)
+                dialogs.Add(dialog);
+            else
+                loop.Post(_ => dialogs.Add(dialog), null);
         }
 
         // Runs on the main thread and waits; exceptions are rethrown here.
@@ -75,6 +88,7 @@ namespace Phone
                 dialogs.Clear();
                 itemViews.Clear();
                 lastTargets = new List<Target>();
+                shownTop = null;
                 app = createApp();
                 app.PropertyChanged += (s, e) =>
                 {
@@ -119,17 +133,24 @@ namespace Phone
             Page page = app?.MainPage;
             if (page == null)
                 return null;
-            var modal = page.Navigation.ModalStack.LastOrDefault();
-            if (modal != null)
-                page = modal;
+            var modals = page.Navigation.ModalStack;
+            var top = Inner(modals.Count == 0 ? page : modals[modals.Count - 1]);
+            if (top != shownTop)
+            {
+                // Modal pages come and go without events: the phone notices them here.
+                if (!top.IsPlatformEnabled)
+                    Attach(top);
+                shownTop?.SendDisappearing();
+                top.SendAppearing();
+                shownTop = top;
+            }
+            return top;
+        }
+
+        static Page Inner(Page page)
+        {
             while (page is IPageContainer<Page> container && container.CurrentPage != null)
                 page = container.CurrentPage;
-            if (!page.IsPlatformEnabled)
-            {
-                // A modal page: the phone sees it here the first time.
-                Attach(page);
-                page.SendAppearing();
-            }
             return page;
         }
 
@@ -198,7 +219,7 @@ namespace Phone
                 owner = new Target(e, LabelOf(e));
                 lines.Add(owner);
             }
-            foreach (var text in TextsOf(e, owner != null && owner.Element == e))
+            foreach (var text in TextsOf(e))
             {
                 if (owner != null)
                     owner.Texts.Add(text);
@@ -238,7 +259,7 @@ namespace Phone
             return e.GetType().Name;
         }
 
-        static IEnumerable<string> TextsOf(Element e, bool isTarget)
+        static IEnumerable<string> TextsOf(Element e)
         {
             string text = null;
             switch (e)
@@ -268,8 +289,8 @@ namespace Phone
                     text = $"video {Time(video.Position)}/{Time(video.Duration)}";
                     break;
             }
-            if (!string.IsNullOrEmpty(text))
-                yield return text;
+            if (!string.IsNullOrWhiteSpace(text))
+                yield return OneLine.Replace(text.Trim(), " ");
         }
 
         static string Transform(string text, TextTransform transform) =>
@@ -304,19 +325,33 @@ namespace Phone
         // Runs one command, lets things settle (~400 ms) and returns the screen.
         public string Do(string command)
         {
-            var error = Invoke(() => Run(command.Trim()));
-            if (error == "quit")
+            command = command.Trim();
+            var parts = command.Split(new[] { ' ' }, 2, StringSplitOptions.RemoveEmptyEntries);
+            var verb = parts.Length == 0 ? "" : parts[0].ToLowerInvariant();
+            string error = null;
+            if (verb == "quit")
             {
                 Console.Out.Flush();
                 Environment.Exit(0);
             }
-            if (error == null)
-                Thread.Sleep(400);
+            else if (verb == "wait")
+            {
+                if (parts.Length == 2 && double.TryParse(parts[1], NumberStyles.Float, Inv, out var seconds) && seconds >= 0)
+                    Thread.Sleep(TimeSpan.FromSeconds(seconds));
+                else
+                    error = command;
+            }
+            else
+            {
+                error = Invoke(() => Run(command));
+                if (error == null)
+                    Thread.Sleep(400);
+            }
             var screen = Screen();
             return error == null ? screen : $"? {error}{Environment.NewLine}{screen}";
         }
 
-        // Runs on the main thread; returns null when done, else what went wrong (or "quit").
+        // Runs on the main thread; returns null when done, else what went wrong.
         string Run(string command)
         {
             var space = command.IndexOf(' ');
@@ -324,6 +359,8 @@ namespace Phone
             var rest = space < 0 ? "" : command.Substring(space + 1).Trim();
             try
             {
+                if (dialogs.Count > 0 && (verb == "tap" || verb == "hold" || verb == "slide"))
+                    return $"{command}: a dialog is open";
                 switch (verb)
                 {
                     case "tap":
@@ -337,21 +374,13 @@ namespace Phone
                     case "cancel":
                         return Answer(verb, rest);
                     case "back":
-                        return app?.MainPage != null && app.MainPage.SendBackButtonPressed() ? null : "back: nothing to go back to";
+                        return Back();
                     case "sleep":
                         app?.SendSleep();
                         return null;
                     case "resume":
                         app?.SendResume();
                         return null;
-                    case "wait":
-                        if (!double.TryParse(rest, NumberStyles.Float, Inv, out var seconds) || seconds < 0)
-                            return command;
-                        loop.Post(_ => { }, null);
-                        Task.Delay(TimeSpan.FromSeconds(seconds)).ContinueWith(_ => { }).Wait();
-                        return null;
-                    case "quit":
-                        return "quit";
                     default:
                         return command;
                 }
@@ -368,7 +397,8 @@ namespace Phone
             if (t == null)
                 return "tap " + name;
             var e = t.Element;
-            if (e is View view)
+            // A templated RadioButton's own recognizer only checks it, as the switch below does.
+            if (e is View view && !(e is RadioButton))
             {
                 foreach (var tap in view.GestureRecognizers.OfType<TapGestureRecognizer>().ToList())
                     tap.SendTapped(view);
@@ -418,6 +448,22 @@ namespace Phone
             slider.Value = value;
             controller.SendDragCompleted();
             return null;
+        }
+
+        // Android's back key: closes the open dialog (as cancel), else the top modal page, else pops the navigation.
+        string Back()
+        {
+            if (dialogs.Count > 0)
+                return Answer("cancel", "");
+            var main = app?.MainPage;
+            if (main == null)
+                return "back: no app";
+            if (main.Navigation.ModalStack.Count > 0)
+            {
+                main.Navigation.PopModalAsync();
+                return null;
+            }
+            return main.SendBackButtonPressed() ? null : "back: nothing to go back to";
         }
 
         string Answer(string verb, string text)

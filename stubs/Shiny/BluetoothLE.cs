@@ -78,15 +78,12 @@ namespace Shiny.BluetoothLE
 
     internal class BleManager : IBleManager
     {
-        private readonly IServiceProvider services;
         private readonly IReadOnlyList<Peripheral> peripherals;
         private CancellationTokenSource scan;
 
         public BleManager(IServiceProvider services)
         {
-            this.services = services;
-            peripherals = Sensor.CreateAdapterPeripherals(
-                () => this.services.GetService<IBleDelegate>());
+            peripherals = Sensor.CreateAdapterPeripherals(() => services.GetService<IBleDelegate>());
         }
 
         public AccessState Status => AccessState.Available;
@@ -97,8 +94,7 @@ namespace Shiny.BluetoothLE
 
         // Each peripheral once, 200 ms apart, on a background thread; completes when stopped.
         public IObservable<IPeripheral> ScanForUniquePeripherals()
-        {
-            return Observable.Create<IPeripheral>(observer =>
+            => Observable.Create<IPeripheral>(observer =>
             {
                 var cts = new CancellationTokenSource();
                 Interlocked.Exchange(ref scan, cts)?.Cancel();
@@ -126,7 +122,6 @@ namespace Shiny.BluetoothLE
                     cts.Cancel();
                 };
             });
-        }
 
         public IObservable<IEnumerable<IPeripheral>> GetConnectedPeripherals()
             => Observable.Defer(() => Observable.Return<IEnumerable<IPeripheral>>(

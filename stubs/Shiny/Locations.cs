@@ -82,8 +82,6 @@ namespace Shiny.Locations
 
     internal class GpsManager : IGpsManager
     {
-        public const string TrackFileVariable = "GPS_TRACK_FILE";
-
         // The next track line to hand out, for the whole process.
         private static int nextLine;
         private static readonly object trackGate = new object();
@@ -137,11 +135,8 @@ namespace Shiny.Locations
         {
             while (true)
             {
-                try
-                {
-                    await Task.Delay(1000, token);
-                }
-                catch (OperationCanceledException)
+                await Task.Delay(1000);
+                if (token.IsCancellationRequested)
                 {
                     return;
                 }
@@ -149,10 +144,9 @@ namespace Shiny.Locations
                 try
                 {
                     var reading = NextReading();
-                    var handler = services.GetService<IGpsDelegate>();
-                    if (reading != null && handler != null)
+                    if (reading != null)
                     {
-                        await handler.OnReading(reading);
+                        await (services.GetService<IGpsDelegate>()?.OnReading(reading) ?? Task.CompletedTask);
                     }
                 }
                 catch (Exception ex)
@@ -164,7 +158,7 @@ namespace Shiny.Locations
 
         private static IGpsReading NextReading()
         {
-            var path = Environment.GetEnvironmentVariable(TrackFileVariable);
+            var path = Environment.GetEnvironmentVariable("GPS_TRACK_FILE");
             if (string.IsNullOrEmpty(path) || !File.Exists(path))
             {
                 return null;
@@ -178,10 +172,7 @@ namespace Shiny.Locations
                     return null;
                 }
                 var parts = lines[nextLine++].Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
-                return new GpsReading(
-                    new Position(Parse(parts[0]), Parse(parts[1])),
-                    Parse(parts[2]),
-                    DateTime.Now);
+                return new GpsReading(new Position(Parse(parts[0]), Parse(parts[1])), Parse(parts[2]), DateTime.Now);
             }
         }
 

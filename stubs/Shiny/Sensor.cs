@@ -11,24 +11,21 @@ using System.Linq;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace Shiny.BluetoothLE
 {
     internal static class Sensor
     {
-        public const string SensorName = "U8431BEF";
-
         // Fixed ids, so a saved sensor is found again after the process restarts.
         public static IReadOnlyList<Peripheral> CreateAdapterPeripherals(Func<IBleDelegate> bleDelegate)
-        {
-            return new List<Peripheral>
+            => new List<Peripheral>
             {
-                new Peripheral("6f1c2a40-3b7e-4c55-9d21-0a8e5b7c1001", SensorName, bleDelegate, true),
+                new Peripheral("6f1c2a40-3b7e-4c55-9d21-0a8e5b7c1001", "U8431BEF", bleDelegate, true),
                 new Peripheral("0b9d4e12-77a3-4f0e-8c6b-2d5f9e3a2002", "Headset", bleDelegate, false),
-                new Peripheral("a3e85c77-1d24-4b9a-b0f3-6c7d8e9f3003", SensorName, bleDelegate, true)
+                new Peripheral("a3e85c77-1d24-4b9a-b0f3-6c7d8e9f3003", "U8431BEF", bleDelegate, true)
             };
-        }
     }
 
     internal class Peripheral : IPeripheral
@@ -79,11 +76,7 @@ namespace Shiny.BluetoothLE
                 }
                 try
                 {
-                    var handler = bleDelegate();
-                    if (handler != null)
-                    {
-                        await handler.OnConnected(this);
-                    }
+                    await (bleDelegate()?.OnConnected(this) ?? Task.CompletedTask);
                 }
                 catch (Exception ex)
                 {
@@ -110,12 +103,9 @@ namespace Shiny.BluetoothLE
         public IObservable<ConnectionState> WhenStatusChanged() => status.AsObservable();
 
         public IObservable<IList<IGattCharacteristic>> GetAllCharacteristics()
-        {
-            IList<IGattCharacteristic> list = characteristic == null
+            => Observable.Return<IList<IGattCharacteristic>>(characteristic == null
                 ? new List<IGattCharacteristic>()
-                : new List<IGattCharacteristic> { characteristic };
-            return Observable.Return(list);
-        }
+                : new List<IGattCharacteristic> { characteristic });
 
         public IObservable<bool> TryPairingRequest(string pin) => Observable.Return(true);
     }
@@ -124,6 +114,8 @@ namespace Shiny.BluetoothLE
     {
         private const string Prefix = "#1231*";
         private static readonly int[] Levels = { 99, 20, 40, 60, 80, 100 };
+        private static readonly string[] SwitchCommands =
+            Enumerable.Range(0, Levels.Length).Select(n => Prefix + "00" + n).ToArray();
 
         private readonly object gate = new object();
         private readonly Peripheral peripheral;
@@ -141,7 +133,7 @@ namespace Shiny.BluetoothLE
         public bool CanNotify() => true;
 
         public IObservable<GattCharacteristicResult> Notify()
-            => Observable.Defer(() => { lock (gate) return notifications.AsObservable(); });
+            => Observable.Defer(() => Volatile.Read(ref notifications).AsObservable());
 
         // The result echoes the bytes; the answer follows through Notify.
         public IObservable<GattCharacteristicResult> Write(byte[] data)
@@ -152,43 +144,27 @@ namespace Shiny.BluetoothLE
             }
 
             var command = Encoding.ASCII.GetString(data);
-            List<string> answer = null;
             lock (gate)
             {
-                if (command == Prefix + "910")
+                var mode = Array.IndexOf(SwitchCommands, command);
+                if (mode >= 0)
                 {
-                    answer = Enumerable.Range(0, 10).Select(Entry).ToList();
+                    currentMode = mode;
                 }
-                else if (command == Prefix + "911")
-                {
-                    answer = new List<string> { Entry(currentMode) };
-                }
-                else if (command.Length == Prefix.Length + 3 && command.StartsWith(Prefix + "00")
-                         && command[command.Length - 1] >= '0' && command[command.Length - 1] <= '5')
-                {
-                    currentMode = command[command.Length - 1] - '0';
-                    answer = new List<string> { Entry(currentMode) };
-                }
-
+                var answer = command == Prefix + "910" ? Enumerable.Range(0, 10).Select(Entry).ToList()
+                    : command == Prefix + "911" || mode >= 0 ? new List<string> { Entry(currentMode) }
+                    : null;
                 if (answer != null)
                 {
                     var subject = notifications;
-                    replies = replies.ContinueWith(_ => Send(answer, subject)).Unwrap();
+                    replies = replies.ContinueWith(_ => Send(answer, subject), TaskScheduler.Default).Unwrap();
                 }
             }
             return Observable.Return(new GattCharacteristicResult { Data = (byte[])data.Clone() });
         }
 
         internal void ConnectionEnded()
-        {
-            Subject<GattCharacteristicResult> ended;
-            lock (gate)
-            {
-                ended = notifications;
-                notifications = new Subject<GattCharacteristicResult>();
-            }
-            ended.OnCompleted();
-        }
+            => Interlocked.Exchange(ref notifications, new Subject<GattCharacteristicResult>()).OnCompleted();
 
         private static string Entry(int index)
             => index < Levels.Length ? $"${index}${Levels[index]}%SON" : $"${index}$RESERVE";
