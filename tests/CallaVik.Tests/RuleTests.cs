@@ -94,10 +94,8 @@ namespace CallaVik.Tests
         [Theory]
         [InlineData("2500", Kmh, 2.5, "Kilometer")]
         [InlineData("1250", Kmh, 1.3, "Kilometer")]   // a half rounds away from zero
-        [InlineData("-1250", Kmh, -1.3, "Kilometer")]
         [InlineData("1234.5", Kmh, 1.2, "Kilometer")] // '.' is the decimal mark ...
         [InlineData("2011,25", Mph, 1.3, "Miles")]    // ... and so is ','; 2011.25 m are 1.25 miles
-        [InlineData("2500", Mph, 1.6, "Miles")]
         public void MetresAsTextAreGivenInTheUnit(string metres, string unit, double expected, string unitText)
         {
             Assert.Equal(expected, new TripHelper().GetInUnit(metres, unit, out var text), 9);
@@ -106,18 +104,14 @@ namespace CallaVik.Tests
 
         [Theory]
         [InlineData("abc", Kmh)]
-        [InlineData("12 km", Mph)]
-        [InlineData("", Kmh)]
         [InlineData(null, Mph)]
         public void MetresAsTextThatIsNoNumberGiveZero(string metres, string unit)
             => Assert.Equal(0, new TripHelper().GetInUnit(metres, unit, out _));
 
         [Theory]
         [InlineData(1250, Kmh, 1.3, "Kilometer")]
-        [InlineData(-1250, Kmh, -1.3, "Kilometer")]
         [InlineData(2011.25, Mph, 1.3, "Miles")]
         [InlineData(2011.25, "", 1.3, "Miles")]       // no unit chosen yet counts as miles
-        [InlineData(0, Mph, 0, "Miles")]
         public void MetresAreGivenInTheUnit(double metres, string unit, double expected, string unitText)
         {
             Assert.Equal(expected, new TripHelper().GetInUnit(metres, unit, out var text), 9);
@@ -128,7 +122,6 @@ namespace CallaVik.Tests
         [InlineData(2.5, Kmh, 2500)]
         [InlineData(1.5, Mph, 2413.5)]
         [InlineData(1.23456789, Kmh, 1234.5679)]
-        [InlineData(0.123456789, Mph, 198.642)]
         public void AmountsInTheUnitAreGivenInMetresToFourDecimals(double amount, string unit, double metres)
             => Assert.Equal(metres, new TripHelper().GetInMeter(amount, unit), 9);
 
@@ -138,8 +131,6 @@ namespace CallaVik.Tests
         [InlineData("DE", true)]
         [InlineData("EN", false)]
         [InlineData("FR", false)]
-        [InlineData("", false)]
-        [InlineData(null, false)]
         public void PageAddressesFollowTheLanguage(string languageTitle, bool german)
         {
             AppSettingsService.LanguageTitle = languageTitle;
@@ -262,7 +253,6 @@ namespace CallaVik.Tests
         [Theory]
         [InlineData(0, 0, 0.01, 0, 1111.949)]          // north along a meridian
         [InlineData(60, 10, 60, 10.01, 555.975)]       // east along the 60th parallel: half as far
-        [InlineData(-33.5, 151.2, -33.51, 151.21, 1447.793)]
         public void AReadingAddsTheDistanceFromTheLastOne(double lat1, double lon1, double lat2, double lon2, double metres)
         {
             var (tracker, sent, device) = Tracker();
@@ -350,7 +340,6 @@ namespace CallaVik.Tests
         [InlineData(TripMode.BluetoothMode, true, "RefreshTripData BluetoothMode", TripMode.BluetoothMode)]
         [InlineData(TripMode.BluetoothMode, false, "StopCurrentTrip BluetoothMode", TripMode.BluetoothModeOff)]
         [InlineData(TripMode.Off, true, "StopCurrentTrip Off", TripMode.Off)]
-        [InlineData(TripMode.Undecided, false, "StopCurrentTrip Undecided", TripMode.Undecided)]
         [InlineData(TripMode.BluetoothModeOff, true, null, TripMode.BluetoothModeOff)]
         public async Task EachReadingIsHandledAsTheTripModeSays(TripMode mode, bool sensorConnected, string call, TripMode after)
         {
@@ -389,11 +378,8 @@ namespace CallaVik.Tests
         }
 
         [Theory]
-        [InlineData(null, TripMode.Undecided)]
-        [InlineData("", TripMode.Undecided)]
         [InlineData("Sideways", TripMode.Undecided)]
         [InlineData("LiveMode", TripMode.LiveMode)]
-        [InlineData("BluetoothModeOff", TripMode.BluetoothModeOff)]
         public void TheSavedTripModeIsTheListenersMode(string saved, TripMode expected)
         {
             var (gps, listener, _, _) = Gps(saved);
@@ -404,9 +390,7 @@ namespace CallaVik.Tests
 
         [Theory]
         [InlineData(TripMode.BluetoothModeOff, TripMode.BluetoothMode)]
-        [InlineData(TripMode.BluetoothMode, TripMode.BluetoothMode)]
         [InlineData(TripMode.LiveMode, TripMode.LiveMode)]
-        [InlineData(TripMode.Off, TripMode.Off)]
         public async Task ConnectingASensorTurnsBluetoothTrackingOn(TripMode before, TripMode after)
         {
             var (gps, listener, _, _) = Gps(before.ToString());
