@@ -1,4 +1,3 @@
-
 namespace CallaVik.Model
 {
 	/// <summary>
