@@ -1,5 +1,6 @@
-// The jobs of the app (JOBS.md), one test each, through the real start program: every test runs the app as its
-// own process (AppProcess), acts as a user on the phone stand-in and reads the screen or the saved settings.
+// What a user does with the app, from the first start to a restart, one test a job (Job01 to Job16), through the
+// real start program: every test runs the app as its own process (AppProcess), acts as a user on the phone stand-in
+// and reads the screen or the saved settings.
 using System;
 using System.Globalization;
 using System.IO;

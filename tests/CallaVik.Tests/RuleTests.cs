@@ -277,14 +277,18 @@ namespace CallaVik.Tests
         {
             var (tracker, sent, device) = Tracker("ON");
             AppSettingsService.CurrentUnit = Kmh;
-            foreach (var latitude in new[] { 0, 0.004, 0.008, 0.012, 0.016 }) // 445 m apart, 1000 m passed at the 4th
+            device.CurrentTotalTrip = 3500; // an added mileage: already past the due 1000, 2000 and 3000
+            foreach (var latitude in new[] { 0, 0.004, 0.008 }) // 445 m apart
                 tracker.RefreshTripData(At(latitude, 0), TripMode.BluetoothMode);
 
             var reminder = (Notification)Assert.Single(sent.Calls).Args[0];
             Assert.Equal("Service Interval", reminder.Title);
             Assert.Contains("Kilometer", reminder.Message);
-            Assert.Equal("2000", device.ServiceIntervalTotal);
-            Assert.Equal(1779.119, device.CurrentTotalTrip, 0.01);
+            Assert.Equal(3944.78 + 1000, double.Parse(device.ServiceIntervalTotal), 0.01); // the total then, plus the interval
+
+            foreach (var latitude in new[] { 0.012, 0.016 }) // riding past that normally: one more
+                tracker.RefreshTripData(At(latitude, 0), TripMode.BluetoothMode);
+            Assert.Equal(2, sent.Calls.Count);
         }
 
         [Fact]

@@ -92,36 +92,164 @@ namespace CallaVik.Controls
 		public static readonly BindableProperty CurrentStateProperty
 			= BindableProperty.Create("CurrentState", typeof(bool), typeof(SELSALIOSwitch));
 
-		public string Title { get => (string)GetValue(TitleProperty); set => SetValue(TitleProperty, value); }
-		public string HeaderTitle { get => (string)GetValue(HeaderTitleProperty); set => SetValue(HeaderTitleProperty, value); }
-		public string IconText { get => (string)GetValue(IconTextProperty); set => SetValue(IconTextProperty, value); }
-		public bool IconOrText { get => (bool)GetValue(IconOrTextProperty); set => SetValue(IconOrTextProperty, value); }
-		public SwitchMode CustomSwitchMode { get => (SwitchMode)GetValue(CustomSwitchModeProperty); set => SetValue(CustomSwitchModeProperty, value); }
-		public Color TextOffColor { get => (Color)GetValue(TextOffColorProperty); set => SetValue(TextOffColorProperty, value); }
-		public Color TextOnColor { get => (Color)GetValue(TextOnColorProperty); set => SetValue(TextOnColorProperty, value); }
-		public Color BackgroundOffColor { get => (Color)GetValue(BackgroundOffColorProperty); set => SetValue(BackgroundOffColorProperty, value); }
-		public Color BackgroundOnColor { get => (Color)GetValue(BackgroundOnColorProperty); set => SetValue(BackgroundOnColorProperty, value); }
-		public double OffIconTranslationX { get => (double)GetValue(OffIconTranslationXProperty); set => SetValue(OffIconTranslationXProperty, value); }
-		public double OffIconTranslationY { get => (double)GetValue(OffIconTranslationYProperty); set => SetValue(OffIconTranslationYProperty, value); }
-		public double OnIconTranslationX { get => (double)GetValue(OnIconTranslationXProperty); set => SetValue(OnIconTranslationXProperty, value); }
-		public double OnIconTranslationY { get => (double)GetValue(OnIconTranslationYProperty); set => SetValue(OnIconTranslationYProperty, value); }
-		public GeometryGroup OffIconTemplate { get => (GeometryGroup)GetValue(OffIconTemplateProperty); set => SetValue(OffIconTemplateProperty, value); }
-		public GeometryGroup OnIconTemplate { get => (GeometryGroup)GetValue(OnIconTemplateProperty); set => SetValue(OnIconTemplateProperty, value); }
-		public GeometryGroup CurrentIconTemplate { get => (GeometryGroup)GetValue(CurrentIconTemplateProperty); set => SetValue(CurrentIconTemplateProperty, value); }
-		public bool IsThumbEnabled { get => (bool)GetValue(IsThumbEnabledProperty); set => SetValue(IsThumbEnabledProperty, value); }
-		public bool IsButtonColorEnabled { get => (bool)GetValue(IsButtonColorEnabledProperty); set => SetValue(IsButtonColorEnabledProperty, value); }
-		public bool IsRadioButton { get => (bool)GetValue(IsRadioButtonProperty); set => SetValue(IsRadioButtonProperty, value); }
-		public bool IsLoading { get => (bool)GetValue(IsLoadingProperty); set => SetValue(IsLoadingProperty, value); }
-		public bool HasSlider { get => (bool)GetValue(HasSliderProperty); set => SetValue(HasSliderProperty, value); }
-		public double SliderValue { get => (double)GetValue(SliderValueProperty); set => SetValue(SliderValueProperty, value); }
-		public ICommand SliderDragCompletedCommand { get => (ICommand)GetValue(SliderDragCompletedCommandProperty); set => SetValue(SliderDragCompletedCommandProperty, value); }
-		public bool StartState { get => (bool)GetValue(StartStateProperty); set => SetValue(StartStateProperty, value); }
-		public ICommand ToggledCommand { get => (ICommand)GetValue(ToggledCommandProperty); set => SetValue(ToggledCommandProperty, value); }
+		public string Title
+		{
+			set { SetValue(TitleProperty, value); }
+			get { return (string)GetValue(TitleProperty); }
+		}
+
+		public string HeaderTitle
+		{
+			set { SetValue(HeaderTitleProperty, value); }
+			get { return (string)GetValue(HeaderTitleProperty); }
+		}
+
+		public string IconText
+		{
+			set { SetValue(IconTextProperty, value); }
+			get { return (string)GetValue(IconTextProperty); }
+		}
+
+		public bool IconOrText
+		{
+			set { SetValue(IconOrTextProperty, value); }
+			get { return (bool)GetValue(IconOrTextProperty); }
+		}
+
+		public SwitchMode CustomSwitchMode
+		{
+			set { SetValue(CustomSwitchModeProperty, value); }
+			get { return (SwitchMode)GetValue(CustomSwitchModeProperty); }
+		}
+
+		public Color TextOffColor
+		{
+			set { SetValue(TextOffColorProperty, value); }
+			get { return (Color)GetValue(TextOffColorProperty); }
+		}
+
+		public Color TextOnColor
+		{
+			set { SetValue(TextOnColorProperty, value); }
+			get { return (Color)GetValue(TextOnColorProperty); }
+		}
+
+		public Color BackgroundOffColor
+		{
+			set { SetValue(BackgroundOffColorProperty, value); }
+			get { return (Color)GetValue(BackgroundOffColorProperty); }
+		}
+
+		public Color BackgroundOnColor
+		{
+			set { SetValue(BackgroundOnColorProperty, value); }
+			get { return (Color)GetValue(BackgroundOnColorProperty); }
+		}
+
+		public double OffIconTranslationX
+		{
+			set { SetValue(OffIconTranslationXProperty, value); }
+			get { return (double)GetValue(OffIconTranslationXProperty); }
+		}
+
+		public double OffIconTranslationY
+		{
+			set { SetValue(OffIconTranslationYProperty, value); }
+			get { return (double)GetValue(OffIconTranslationYProperty); }
+		}
+
+		public double OnIconTranslationX
+		{
+			set { SetValue(OnIconTranslationXProperty, value); }
+			get { return (double)GetValue(OnIconTranslationXProperty); }
+		}
+
+		public double OnIconTranslationY
+		{
+			set { SetValue(OnIconTranslationYProperty, value); }
+			get { return (double)GetValue(OnIconTranslationYProperty); }
+		}
+
+		public GeometryGroup OffIconTemplate
+		{
+			set { SetValue(OffIconTemplateProperty, value); }
+			get { return (GeometryGroup)GetValue(OffIconTemplateProperty); }
+		}
+
+		public GeometryGroup OnIconTemplate
+		{
+			set { SetValue(OnIconTemplateProperty, value); }
+			get { return (GeometryGroup)GetValue(OnIconTemplateProperty); }
+		}
+
+		public GeometryGroup CurrentIconTemplate
+		{
+			set { SetValue(CurrentIconTemplateProperty, value); }
+			get { return (GeometryGroup)GetValue(CurrentIconTemplateProperty); }
+		}
+
+		public bool IsThumbEnabled
+		{
+			set { SetValue(IsThumbEnabledProperty, value); }
+			get { return (bool)GetValue(IsThumbEnabledProperty); }
+		}
+
+		public bool IsButtonColorEnabled
+		{
+			set { SetValue(IsButtonColorEnabledProperty, value); }
+			get { return (bool)GetValue(IsButtonColorEnabledProperty); }
+		}
+
+		public bool IsRadioButton
+		{
+			set { SetValue(IsRadioButtonProperty, value); }
+			get { return (bool)GetValue(IsRadioButtonProperty); }
+		}
+
+		public bool IsLoading
+		{
+			set { SetValue(IsLoadingProperty, value); }
+			get { return (bool)GetValue(IsLoadingProperty); }
+		}
+
+		public bool HasSlider
+		{
+			set { SetValue(HasSliderProperty, value); }
+			get { return (bool)GetValue(HasSliderProperty); }
+		}
+
+		public double SliderValue
+		{
+			set { SetValue(SliderValueProperty, value); }
+			get { return (double)GetValue(SliderValueProperty); }
+		}
+
+		public ICommand SliderDragCompletedCommand
+		{
+			set { SetValue(SliderDragCompletedCommandProperty, value); }
+			get { return (ICommand)GetValue(SliderDragCompletedCommandProperty); }
+		}
+
+		public bool StartState
+		{
+			set { SetValue(StartStateProperty, value); }
+			get { return (bool)GetValue(StartStateProperty); }
+		}
+
+		public ICommand ToggledCommand
+		{
+			set { SetValue(ToggledCommandProperty, value); }
+			get { return (ICommand)GetValue(ToggledCommandProperty); }
+		}
 
 		/// <summary>
 		/// True means on. Set by a user tap or by Tapped.
 		/// </summary>
-		public bool CurrentState { get => (bool)GetValue(CurrentStateProperty); private set => SetValue(CurrentStateProperty, value); }
+		public bool CurrentState
+		{
+			private set { SetValue(CurrentStateProperty, value); }
+			get { return (bool)GetValue(CurrentStateProperty); }
+		}
 
 		public SELSALIOSwitch()
 		{

@@ -45,14 +45,14 @@ namespace CallaVik.Delegate
                 device.CurrentTotalTrip += meters;
                 device.CurrentMerkerTrip += meters;
 
-                // One reminder each time the total passes the due total, which then moves on by
-                // the interval.
+                // One reminder when the total passes the due total, however far; the next service
+                // is then due at the current total plus the interval.
                 if (device.NotifyEnable == "ON" && double.TryParse(device.ServiceIntervalTotal, out var dueTotal) && device.CurrentTotalTrip >= dueTotal)
                 {
                     var total = TripHelper.GetInUnit(device.CurrentTotalTrip, AppSettingsService.CurrentUnit, out var unitText);
                     NotificationManager.Send(new Notification { Title = AppResources.SIntervalTitle, Message = string.Format(AppResources.SIntervalText, $"{total} {unitText}") });
                     double.TryParse(device.IntervalInMeter, out var interval);
-                    device.ServiceIntervalTotal = (dueTotal + interval).ToString();
+                    device.ServiceIntervalTotal = (device.CurrentTotalTrip + interval).ToString();
                 }
             }
             device.LastPosition = string.Format(CultureInfo.InvariantCulture, "{0}:{1}", position.Latitude, position.Longitude);

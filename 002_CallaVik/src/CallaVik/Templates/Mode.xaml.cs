@@ -18,6 +18,9 @@ namespace CallaVik.Templates
         public SELSALIOSwitch CurrentSwitch { get; set; }
         #endregion
         #region Construct
+        /// <summary>
+        /// Switch bindings resolve via a ModeViewModel ancestor, not the inherited BindingContext.
+        /// </summary>
         public Mode()
         {
             InitializeComponent();

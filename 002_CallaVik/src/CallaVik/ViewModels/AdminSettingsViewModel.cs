@@ -21,36 +21,44 @@ namespace CallaVik.ViewModels
         public bool UseNotifyDebug { get => _useNotifyDebug; set => SetProperty(ref _useNotifyDebug, value); }
         public bool UseLiveAndBluet { get => _useLiveAndBluet; set => SetProperty(ref _useLiveAndBluet, value); }
 
-        public Command Switch_MotionCommand => _switch_MotionCommand ??= new Command<Switch>(s =>
-        {
-            AppSettingsService.UseMotionSensor = s.IsToggled;
-            AppSettingsService.SaveSettings();
-        });
+        public Command Switch_MotionCommand => _switch_MotionCommand ?? (_switch_MotionCommand = new Command(ExecuteSwitch_MotionCommand));
 
-        public Command Switch_NotifyDebugCommand => _switch_NotifyDebugCommand ??= new Command<Switch>(s =>
-        {
-            AppSettingsService.UseNotifyDebug = s.IsToggled;
-            AppSettingsService.SaveSettings();
-        });
+        public Command Switch_NotifyDebugCommand => _switch_NotifyDebugCommand ?? (_switch_NotifyDebugCommand = new Command(ExecuteSwitch_NotifyDebugCommand));
 
-        public Command Switch_LiveAndBlue_Command => _switch_LiveAndBlue_Command ??= new Command<Switch>(s =>
+        public Command Switch_LiveAndBlue_Command => _switch_LiveAndBlue_Command ?? (_switch_LiveAndBlue_Command = new Command(ExecuteSwitch_LiveAndBlue_Command));
+
+        public Command Reset_Button_Command => _reset_Button_Command ?? (_reset_Button_Command = new Command(ExecuteReset_Button_Command));
+
+        public AdminSettingsViewModel()
         {
-            AppSettingsService.UseLiveAndBluet = s.IsToggled;
+            LoadSettings();
+        }
+
+        private void ExecuteSwitch_MotionCommand(object objParam)
+        {
+            AppSettingsService.UseMotionSensor = (objParam as Switch).IsToggled;
             AppSettingsService.SaveSettings();
-        });
+        }
+
+        private void ExecuteSwitch_NotifyDebugCommand(object objParam)
+        {
+            AppSettingsService.UseNotifyDebug = (objParam as Switch).IsToggled;
+            AppSettingsService.SaveSettings();
+        }
+
+        private void ExecuteSwitch_LiveAndBlue_Command(object objParam)
+        {
+            AppSettingsService.UseLiveAndBluet = (objParam as Switch).IsToggled;
+            AppSettingsService.SaveSettings();
+        }
 
         /// <summary>
         /// Resets the stored settings, reads them back and shows the reset values.
         /// </summary>
-        public Command Reset_Button_Command => _reset_Button_Command ??= new Command(async () =>
+        private async void ExecuteReset_Button_Command(object objParam)
         {
             AppSettingsService.ResetData();
             await AppSettingsService.LoadSettings();
-            LoadSettings();
-        });
-
-        public AdminSettingsViewModel()
-        {
             LoadSettings();
         }
 

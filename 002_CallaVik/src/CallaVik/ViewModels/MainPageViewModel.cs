@@ -36,26 +36,11 @@ namespace CallaVik.ViewModels
         public TripViewModel TripViewModel { get; }
         public BluetoothDeviceListViewModel BluetoothDeviceListViewModel { get; }
 
-        /// <summary>
-        /// Closes the open menu.
-        /// </summary>
-        public Command ShowHideMenue => _showHideMenue ??= new Command(() =>
-            AnimationService.SendStartAnimation(new AnimationController { ElementName = ElementAnimationNamen.AnimateMenueClicked, Mode = Model.Mode.Stop }));
+        public Command ShowHideMenue => _showHideMenue ?? (_showHideMenue = new Command(ExecuteShowHideMenue));
 
-        /// <summary>
-        /// Opens the device list and searches, as the list's own search does.
-        /// </summary>
-        public Command ConnectBT => _connectBT ??= new Command(() => BluetoothDeviceListViewModel.SearchCommand.Execute(false));
+        public Command ConnectBT => _connectBT ?? (_connectBT = new Command(ExecuteConnectBT));
 
-        /// <summary>
-        /// Starts without a sensor: demo mode is saved and the normal start runs.
-        /// </summary>
-        public Command GoToShop => _goToShop ??= new Command(() =>
-        {
-            AppSettingsService.DemoMode = true;
-            AppSettingsService.SaveSettings();
-            AnimationService.SendStartAnimation(new AnimationController { ElementName = ElementAnimationNamen.AnimateBTConnected, Mode = Model.Mode.Start, RequestAccess = true });
-        });
+        public Command GoToShop => _goToShop ?? (_goToShop = new Command(ExecuteGoToShop));
 
         public MainPageViewModel(IAnimationService animationService, TachoViewModel tachoViewModel, ModeViewModel modeViewModel,
             SettingsViewModel settingsViewModel, TripViewModel tripViewModel, BluetoothDeviceListViewModel bluetoothDeviceListViewModel)
@@ -77,6 +62,32 @@ namespace CallaVik.ViewModels
                 NewMenu(6, AppResources.MAboutUs, "M11 7h2v2h-2zM11 11h2v6h-2z"),
                 NewMenu(7, AppResources.MSettings, "M3 5h18v2H3zM3 11h18v2H3zM3 17h18v2H3z"),
             };
+        }
+
+        /// <summary>
+        /// Closes the open menu.
+        /// </summary>
+        private void ExecuteShowHideMenue(object objParam)
+        {
+            AnimationService.SendStartAnimation(new AnimationController { ElementName = ElementAnimationNamen.AnimateMenueClicked, Mode = Model.Mode.Stop });
+        }
+
+        /// <summary>
+        /// Opens the device list and searches, as the list's own search does.
+        /// </summary>
+        private void ExecuteConnectBT(object objParam)
+        {
+            BluetoothDeviceListViewModel.SearchCommand.Execute(false);
+        }
+
+        /// <summary>
+        /// Starts without a sensor: demo mode is saved and the normal start runs.
+        /// </summary>
+        private void ExecuteGoToShop(object objParam)
+        {
+            AppSettingsService.DemoMode = true;
+            AppSettingsService.SaveSettings();
+            AnimationService.SendStartAnimation(new AnimationController { ElementName = ElementAnimationNamen.AnimateBTConnected, Mode = Model.Mode.Start, RequestAccess = true });
         }
 
         private static Menu NewMenu(int id, string name, string icon) =>
