@@ -233,7 +233,8 @@ namespace CallaVik.Tests
                 app.Until("tap notify", "notify: Notifications | on | ON");
                 Assert.Equal("ON", (string)app.Device("NoDevice")["NotifyEnable"]);
                 app.Until("slide slider 2", _ => (string)app.Device("NoDevice")["IntervalInMeter"] == "2000");
-                Assert.Equal("2000", (string)app.Device("NoDevice")["ServiceIntervalTotal"]);
+                // The next service is due at the total then (900 m and two 55.6 m steps) plus the interval.
+                Assert.Equal(2011.19, double.Parse((string)app.Device("NoDevice")["ServiceIntervalTotal"], CultureInfo.InvariantCulture), 0.01);
                 app.Until("tap lang", s => s.StartsWith("ALERT App neu starten"));
                 Assert.Equal("DE", (string)app.Prefs["LanguageTitle"]);
                 app.Send("ok");
@@ -310,7 +311,8 @@ namespace CallaVik.Tests
                 var s = app.Until("tap ClickTrip", s => Number(s, "Total") >= 1 && Number(s, "Day Ride") > 0);
                 app.Send("wait 2");
                 Assert.Single(app.Notifications, n => n.StartsWith("NOTIFICATION Service Interval"));
-                Assert.Equal("2000", (string)app.Device("NoDevice")["ServiceIntervalTotal"]);
+                // The next service is due at the total then (900 m and two 55.6 m steps) plus the interval.
+                Assert.Equal(2011.19, double.Parse((string)app.Device("NoDevice")["ServiceIntervalTotal"], CultureInfo.InvariantCulture), 0.01);
                 Assert.Equal(new[] { "NOTIFICATION Trip: Trip started (LiveMode)" }, app.Notifications.Where(n => n.Contains("Trip:")));
 
                 app.Until("tap Live", "offRadioBt");
