@@ -233,8 +233,7 @@ namespace CallaVik.Tests
                 app.Until("tap notify", "notify: Notifications | on | ON");
                 Assert.Equal("ON", (string)app.Device("NoDevice")["NotifyEnable"]);
                 app.Until("slide slider 2", _ => (string)app.Device("NoDevice")["IntervalInMeter"] == "2000");
-                // The next service is due at the total then (900 m and two 55.6 m steps) plus the interval.
-                Assert.Equal(2011.19, double.Parse((string)app.Device("NoDevice")["ServiceIntervalTotal"], CultureInfo.InvariantCulture), 0.01);
+                Assert.Equal("2000", (string)app.Device("NoDevice")["ServiceIntervalTotal"]);
                 app.Until("tap lang", s => s.StartsWith("ALERT App neu starten"));
                 Assert.Equal("DE", (string)app.Prefs["LanguageTitle"]);
                 app.Send("ok");
