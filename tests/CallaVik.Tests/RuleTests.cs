@@ -5,7 +5,11 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reactive.Linq;
+using System.Reactive.Subjects;
 using System.Runtime.CompilerServices;
+using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using CallaVik.Const;
 using CallaVik.Delegate;
@@ -231,6 +235,64 @@ namespace CallaVik.Tests
                 bluetooth.StopScanDevice();
                 await bluetooth.DisconnectDevice(peripheral);
             }
+        }
+
+        // --- BluetoothService with a sensor that replies oddly, drops the link or is connected twice ---
+
+        static (BluetoothService Bluetooth, IPeripheral Sensor, Fake<IGattCharacteristic> Link, Subject<GattCharacteristicResult> Replies)
+            FakeSensor(ConnectionState state, IObservable<ConnectionState> status)
+        {
+            var replies = new Subject<GattCharacteristicResult>();
+            var (link, linkFake) = Fake<IGattCharacteristic>.Create(("CanWriteWithoutResponse", true), ("CanRead", true),
+                ("CanNotify", true), ("Notify", replies), ("Write", Observable.Return(new GattCharacteristicResult { Data = new byte[0] })));
+            var (sensor, _) = Fake<IPeripheral>.Create(("Uuid", "uid-F"), ("Status", state), ("WhenStatusChanged", status),
+                ("GetAllCharacteristics", Observable.Return<IList<IGattCharacteristic>>(new List<IGattCharacteristic> { link })));
+            return (new BluetoothService(Fake<IBleManager>.Create().Object, Fake<IPermissionService>.Create().Object), sensor, linkFake, replies);
+        }
+
+        static GattCharacteristicResult Reply(string text) => new GattCharacteristicResult { Data = Encoding.ASCII.GetBytes(text) };
+
+        [Fact]
+        public async Task ALongReplyAReserveReplyWithNoModesAndAFailedWriteAreDroppedQuietly()
+        {
+            Preferences.Set("KnowDeviceList", "");
+            await AppSettingsService.LoadSettings();
+            var (bluetooth, sensor, link, replies) = FakeSensor(ConnectionState.Connected, Observable.Return(ConnectionState.Connected));
+            await Until(() => bluetooth.NewDevice, "the saved device info");
+            bluetooth.ConnectDevice(sensor, "F");
+            try
+            {
+                await Until(() => link.Calls.Any(c => c.Name == "Write"), "the request for all modes");
+                replies.OnNext(Reply("$6$RESERVE$7$RESERVE"));   // longer than 14 characters
+                await bluetooth.SendCommand(BluetoothService.GetCurrentMode);
+                replies.OnNext(Reply("$8$RESERVE"));
+                replies.OnNext(Reply("$8$RESERVE"));             // known reserve slot while the current mode is asked for
+                Assert.Empty(bluetooth.ModeInfoModels);
+                Assert.False(bluetooth.CurrentModeFind);
+
+                link.Values["Write"] = Observable.Throw<GattCharacteristicResult>(new InvalidOperationException("link lost"));
+                await bluetooth.SendCommand("003");
+            }
+            finally
+            {
+                bluetooth.StopWaitForData = true;
+                await Until(() => !bluetooth.ConnectionRunning, "the load to stop");
+            }
+        }
+
+        [Fact]
+        public void ConnectingAgainBeforeTheLinkIsUpWaitsForItOnce()
+        {
+            var waiting = 0;
+            var status = Observable.Create<ConnectionState>(o =>
+            {
+                Interlocked.Increment(ref waiting);
+                return () => Interlocked.Decrement(ref waiting);
+            });
+            var (bluetooth, sensor, _, _) = FakeSensor(ConnectionState.Disconnected, status);
+            bluetooth.ConnectDevice(sensor, "F");
+            bluetooth.ConnectDevice(sensor, "F");
+            Assert.Equal(1, waiting);
         }
 
         // --- TripTracker ---

@@ -41,6 +41,7 @@ namespace CallaVik.Services
         public const string DefaultDevicePIN = "183756";
 
         private IDisposable _connectedDisposable;
+        private IDisposable _deviceConnectedDisposable;
         private IDisposable _scanDisposable;
         private IDisposable _perifDisposable;
         private IDisposable _peripheralFoundDisposable;
@@ -190,8 +191,10 @@ namespace CallaVik.Services
                 });
             }
 
-            // wait for connection is ready
-            CurrentDevice
+            // wait for connection is ready; a connect called again replaces the wait, so one
+            // connection starts one load
+            _deviceConnectedDisposable?.Dispose();
+            _deviceConnectedDisposable = CurrentDevice
                 .WhenConnected()
                 .Subscribe(connectedPeripheral =>
                 {
@@ -221,7 +224,8 @@ namespace CallaVik.Services
 
             Characteristic = characteristic;
             
-            // load all mode settings
+            // load all mode settings; a new load replaces the notify subscription of the last one
+                _notifyDisposable?.Dispose();
                 _notifyDisposable = Characteristic
                     .Notify()
                     .Subscribe(NotifyFromDevice);
@@ -451,8 +455,8 @@ namespace CallaVik.Services
             }
 
             // Commands are dropped without any notice when there is no ready characteristic or the
-            // device is not connected; CurrentDevice must not be null here.
-            if (IsReadyToSendCommand && CurrentDevice.Status == ConnectionState.Connected)
+            // device is not connected or forgotten.
+            if (IsReadyToSendCommand && CurrentDevice?.Status == ConnectionState.Connected)
             {
                 // Remembered so that SplitModeInfo can tell which request a notification answers.
                 CurrentSendCommand = command;
@@ -465,7 +469,10 @@ namespace CallaVik.Services
                         // dashes, e.g. "23-31".
                         var returnRequest = BitConverter.ToString(result.Data);
                         finish?.Invoke(returnRequest);
-                    });
+                    },
+                    // A write that fails, e.g. when the link drops, sends nothing; the missing reply
+                    // shows as the mode's timeout.
+                    ex => { });
             }
         }
         
@@ -613,8 +620,8 @@ namespace CallaVik.Services
                 _scanDisposable?.Dispose();
             }
             ScanStateHasChanged?.Invoke(this, true);
-            // The scan ends with a TimeoutException after ScanTimeOut seconds of no new result,
-            // which ScanError turns into a normal stop.
+            // The scan ends with a TimeoutException after ScanTimeOut seconds of no new result;
+            // ScanError turns it, like any other scan error, into a normal stop.
             if (BleManager.Status == AccessState.Available && !BleManager.IsScanning)
             {
                 _scanDisposable = BleManager.ScanForUniquePeripherals()
@@ -628,13 +635,10 @@ namespace CallaVik.Services
             }
         }
 
-        // handle scan errors
+        // handle scan errors: any error, the timeout as well, ends the scan
         private void ScanError(Exception obj)
         {
-            if (obj is TimeoutException)
-            {
-                StopScanDevice();
-            }
+            StopScanDevice();
         }
 
         // add scan result to device list if contains device name for connection
@@ -737,9 +741,9 @@ namespace CallaVik.Services
                     var modeInfoSplittet = singleInfo.Split('$', '*', '%');
                     if (modeInfoSplittet.Length != 4)
                     {
-                        // A non-numeric index becomes 9999, so every unreadable reserve entry
-                        // shares that one slot and is counted only once.
-                        var indexReserve = int.TryParse(modeInfoSplittet[1], out var helpCommand) ? helpCommand : 9999;
+                        // A missing or non-numeric index becomes 9999, so every unreadable reserve
+                        // entry shares that one slot and is counted only once.
+                        var indexReserve = modeInfoSplittet.Length > 1 && int.TryParse(modeInfoSplittet[1], out var helpCommand) ? helpCommand : 9999;
                         if (ModeReserveModels.Find(mode => mode.CommandIndex == indexReserve) ==
                             null)
                         {
@@ -750,14 +754,12 @@ namespace CallaVik.Services
                             // to the mode count to reach ten.
                             ReserveModisIndex = ModeReserveModels.Count;
                         }
-                        else if (CurrentSendCommand == GetCurrentMode)
+                        else if (CurrentSendCommand == GetCurrentMode && ModeInfoModels.Count != 0)
                         {
                             // "999" matches no command constant, so later replies are not taken as
                             // the current-mode answer again until GetCurrentMode is sent once
                             // more.
                             CurrentSendCommand = "999";
-                            // LastOrDefault returns null when no modes have been loaded, and the
-                            // next line then throws inside the notification handler.
                             var lastModis = ModeInfoModels.LastOrDefault();
                             lastModis.Aktiv = true;
                             CurrentModeFind = true;

@@ -124,7 +124,7 @@ namespace CallaVik.Templates
                     // are all off.
                     if (CurrentSwitch != SwitchM0 || SwitchM1.CurrentState || SwitchM2.CurrentState || SwitchM3.CurrentState
                         || SwitchM4.CurrentState || SwitchM5.CurrentState)
-                        CurrentSwitch.Tapped(true);
+                        await CurrentSwitch.Tapped(true);
                 }
                 // Indexes outside 0 to 5 match no case, so no switch is turned on and
                 // CurrentSwitch is kept.

@@ -156,6 +156,20 @@ namespace CallaVik.Templates
             SettingsHasChange?.Invoke(this, EventArgs.Empty);
         }
 
+        void Current_RequestedThemeChanged(object sender, AppThemeChangedEventArgs theme)
+        {
+            if (theme.RequestedTheme == OSAppTheme.Dark)
+            {
+                ThemeState = false;
+                ThemeTitle = OSAppTheme.Dark.ToString().ToUpper();
+            }
+            else
+            {
+                ThemeState = true;
+                ThemeTitle = OSAppTheme.Light.ToString().ToUpper();
+            }
+        }
+
         /// <summary>
         /// Load default values for setting page switch objects
         /// </summary>
@@ -203,20 +217,9 @@ namespace CallaVik.Templates
                     ThemeTitle = OSAppTheme.Light.ToString().ToUpper();
                 }
 
-                Xamarin.Forms.Application.Current.RequestedThemeChanged += (sender, theme) =>
-                {
-                    if (theme.RequestedTheme == OSAppTheme.Dark)
-                    {
-                        ThemeState = false;
-                        ThemeTitle = OSAppTheme.Dark.ToString().ToUpper();
-                    }
-                    else
-                    {
-                        ThemeState = true;
-                        ThemeTitle = OSAppTheme.Light.ToString().ToUpper();
-                    }
-                };
-
+                // Removing before adding keeps one handler however often the settings load.
+                Xamarin.Forms.Application.Current.RequestedThemeChanged -= Current_RequestedThemeChanged;
+                Xamarin.Forms.Application.Current.RequestedThemeChanged += Current_RequestedThemeChanged;
             }
             else
             {

@@ -16,7 +16,7 @@ namespace CallaVik.Templates
         /// </summary>
         public static readonly BindableProperty ModeBtEnabledProperty =
             BindableProperty.Create(nameof(ModeBtEnabled), typeof(bool),
-                typeof(bool), null, BindingMode.OneWay);
+                typeof(TachoGrid), null, BindingMode.OneWay);
 
         public static readonly BindableProperty OnColorProperty = BindableProperty
             .Create(nameof(OnColor), typeof(Color), typeof(TachoGrid));

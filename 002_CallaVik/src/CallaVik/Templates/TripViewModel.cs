@@ -6,6 +6,7 @@ using ZalteVo.RESX;
 using ZalteVo.Services;
 using System;
 using System.Globalization;
+using System.Threading;
 using System.Threading.Tasks;
 using Xamarin.Essentials;
 using Xamarin.Forms;
@@ -155,9 +156,9 @@ namespace CallaVik.Templates
 
         public async void LoadTripData()
         {
-            // This flag skips the call while an earlier load is still running, so overlapping
-            // refreshes from the watch loop don't stack up.
-            if (!IsBusyTripLoading)
+            // The gate skips the call while an earlier load is still running, also one started on
+            // another thread, so overlapping refreshes from the watch loop don't stack up.
+            if (tripLoadingGate.Wait(0))
             {
                 IsBusyTripLoading = true;
 
@@ -169,6 +170,7 @@ namespace CallaVik.Templates
                 });
 
                 IsBusyTripLoading = false;
+                tripLoadingGate.Release();
             }
         }
 
@@ -178,6 +180,7 @@ namespace CallaVik.Templates
         bool StartenDataWatch { get; set; } = false;
 
         public bool IsBusyTripLoading { get; private set; }
+        readonly SemaphoreSlim tripLoadingGate = new SemaphoreSlim(1, 1);
 
         async void ExecuteAddTapCommand(object obj)
         {

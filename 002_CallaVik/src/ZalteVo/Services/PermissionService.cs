@@ -220,8 +220,8 @@ namespace ZalteVo.Services
                 }
                 if (access == AccessState.Disabled && required)
                 {
-                    // The status reassigned here reaches accessAction only if this subscription
-                    // fires before the call below.
+                    // accessAction gets the status once the adapter has answered: still disabled,
+                    // or the status after it was turned on.
                     BleManager.TrySetAdapterState(true).Subscribe((adapterState) => {
                         if(!adapterState)
                         {
@@ -229,10 +229,13 @@ namespace ZalteVo.Services
                             {
                                 await Application.Current.MainPage.DisplayAlert(AppResources.PerBluetoothDisabledTitle, AppResources.PerBluetoothDisabledText, "Ok");
                             });
+                            accessAction?.Invoke(access);
                             return;
                         }
                         access = BleManager.Status;
+                        accessAction?.Invoke(access);
                     });
+                    return;
                 }
                 if (accessAction != null)
                 {
