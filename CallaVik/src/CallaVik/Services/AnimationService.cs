@@ -29,11 +29,11 @@ namespace CallaVik.Services
         /// <summary>
         /// Sends the start animation.
         /// </summary>
-        /// <param name="elementName">The animation controller.</param>
-        public void SendStartAnimation(AnimationController elementName)
+        /// <param name="animationController">The animation controller.</param>
+        public void SendStartAnimation(AnimationController animationController)
         {
             // Raising the event does nothing when there are no subscribers.
-            this.RegisterAnimation?.Invoke(this, elementName);
+            this.RegisterAnimation?.Invoke(this, animationController);
         }
 
         /// <summary>

@@ -15,9 +15,6 @@ namespace CallaVik.Services
 
         void RegisterForAnimation(AnimationController animationController);
 
-        /// <summary>
-        /// Despite its name, the parameter is a controller, not a string.
-        /// </summary>
-        void SendStartAnimation(AnimationController elementName);
+        void SendStartAnimation(AnimationController animationController);
     }
 }
