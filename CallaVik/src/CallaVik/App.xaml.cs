@@ -27,10 +27,7 @@ namespace CallaVik
         {
             InitializeComponent();
 
-            var displayInf = DeviceDisplay.MainDisplayInfo;
             DeviceDisplay.KeepScreenOn = true;
-
-            var currentUICulture = Thread.CurrentThread.CurrentUICulture;
 
             // Any other saved language leaves the device culture unchanged.
             if (AppSettingsService.LanguageTitle == "DE")

@@ -425,7 +425,7 @@ namespace CallaVik.Services
                         tries++;
                     }
 
-                    var test1 = await BleManager.TrySetAdapterState(true);
+                    await BleManager.TrySetAdapterState(true);
                     // Busy-waits with no delay until the adapter reports Available again, which
                     // blocks a thread-pool thread for that whole time.
                     do
@@ -447,7 +447,7 @@ namespace CallaVik.Services
             if (delay != null)
             {
                 // The delay is in milliseconds.
-                await Task.Delay(int.Parse(delay.ToString()));
+                await Task.Delay(delay.Value);
             }
             if (characteristic == null)
             {

@@ -32,7 +32,7 @@ namespace CallaVik.Services
         /// <summary>
         /// deviceName defaults to "CALNORA" when the caller gives none.
         /// </summary>
-        void ConnectDevice(IPeripheral peripheral, string deviceName = "CALNORA", bool fullConnect = false, bool tryPairingRequest = false);
+        void ConnectDevice(IPeripheral peripheral, string deviceName = BluetoothService.ShowDeviceName, bool fullConnect = false, bool tryPairingRequest = false);
         Task DisconnectDevice(IPeripheral peripheral, bool kill = false);
         string GetCurrentDeviceUuid();
         /// <summary>

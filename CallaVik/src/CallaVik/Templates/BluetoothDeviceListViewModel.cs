@@ -104,11 +104,11 @@ namespace CallaVik.Templates
             BluetoothIsScanning = scan;
             if (BluetoothIsScanning)
             {
-                AnimationService.SendStartAnimation(new AnimationController { ElementName = "ClickConnectBT", Mode = Model.Mode.Start });
+                AnimationService.SendStartAnimation(new AnimationController { ElementName = Const.ElementAnimationNamen.ClickConnectBT, Mode = Model.Mode.Start });
             }
             else
             {
-                AnimationService.SendStartAnimation(new AnimationController { ElementName = "ClickConnectBT", Mode = Model.Mode.Stop });
+                AnimationService.SendStartAnimation(new AnimationController { ElementName = Const.ElementAnimationNamen.ClickConnectBT, Mode = Model.Mode.Stop });
             }
         }
 
@@ -180,7 +180,7 @@ namespace CallaVik.Templates
 
             BluetoothDeviceListVisible = false;
             BluetoothService.StopScanDevice();
-            AnimationService.SendStartAnimation(new AnimationController { ElementName = "AnimateBTConnected", Mode = Model.Mode.Start, RequestAccess = shoulRequestAccess });
+            AnimationService.SendStartAnimation(new AnimationController { ElementName = Const.ElementAnimationNamen.AnimateBTConnected, Mode = Model.Mode.Start, RequestAccess = shoulRequestAccess });
         }
 
         async void ExecuteSelectedDevice(BluetoothPeripheral selectedDivice)
@@ -231,7 +231,7 @@ namespace CallaVik.Templates
                 {
                     // This value is always replaced below, either by the entered name or by the
                     // stored name of a known device.
-                    var deviceName = "U8431BEF";
+                    var deviceName = Services.BluetoothService.ConnectDeviceName;
                     var findObj = AppSettingsService.KnowDeviceList.FirstOrDefault(d => d.DeviceUid == selectedDivice.Peripheral.Uuid);
 
                     if (findObj == null)

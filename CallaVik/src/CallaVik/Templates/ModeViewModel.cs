@@ -129,7 +129,7 @@ namespace CallaVik.Templates
                 // Aktiv muss "true" gesetzt werden
                 BluetoothService.ModeInfoModels.ForEach(m => m.Aktiv = false);
 
-                ModeInfoModel trueModi = (BluetoothService.ModeInfoModels.Find(m => m.Index == modeInfoModel.Index));
+                ModeInfoModel trueModi = BluetoothService.ModeInfoModels.Find(m => m.Index == modeInfoModel.Index);
                 if (trueModi != null)
                 {
                     trueModi.Aktiv = true;
@@ -203,7 +203,7 @@ namespace CallaVik.Templates
 
         private void ExecuteSELSALIOSwitchToggled(object clickedSwitchObj)
         {
-            SELSALIOSwitch clickedSwitch = (clickedSwitchObj as SELSALIOSwitch);
+            SELSALIOSwitch clickedSwitch = clickedSwitchObj as SELSALIOSwitch;
 
 
             // Taps stay locked until ResetLoading runs after the reply or the timeout.

@@ -175,8 +175,7 @@ namespace CallaVik.Templates
         /// </summary>
         private void LoadState()
         {
-            var currentCult = CultureInfo.CurrentUICulture;
-            var shortName = currentCult.TwoLetterISOLanguageName;
+            var shortName = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
 
             // The switch is off only for the SMPH unit; any other or empty unit counts as on.
             if (UnitTitle == AppResources.SMPHText)
@@ -237,7 +236,7 @@ namespace CallaVik.Templates
 
             // Only the exact text "OFF" turns the switch off; null or any other value counts as
             // on.
-            if (NotifiTitle == "OFF".ToUpper())
+            if (NotifiTitle == "OFF")
             {
                 NotifiState = false;
             }
@@ -365,13 +364,13 @@ namespace CallaVik.Templates
             var switchObject = objParam as SELSALIOSwitch;
             // Turning reminders on needs notification access, while turning them off is saved at
             // once.
-            if (switchObject.Title.ToUpper() == "OFF".ToUpper())
+            if (switchObject.Title.ToUpper() == "OFF")
             {
                 PermissionService.RequestNotificationAccess(async (access) =>
                 {
                     if (access == Shiny.AccessState.Available)
                     {
-                        CurrentDevice.NotifyEnable = "ON".ToUpper();
+                        CurrentDevice.NotifyEnable = "ON";
                         AppSettingsService.SaveJsonSettings();
                     }
                     else
@@ -388,7 +387,7 @@ namespace CallaVik.Templates
             }
             else
             {
-                CurrentDevice.NotifyEnable = "OFF".ToUpper();
+                CurrentDevice.NotifyEnable = "OFF";
                 AppSettingsService.SaveJsonSettings();
                 LoadSettings();
             }

@@ -88,7 +88,7 @@ namespace CallaVik.Templates
 
             // Rounds halves upward in magnitude, so 36.5 shows as 37.
             Speed = System.Math.Round(ergebnis, MidpointRounding.AwayFromZero);
-            SpeedProgress = (float)Speed;
+            SpeedProgress = Speed;
          }
       }
 

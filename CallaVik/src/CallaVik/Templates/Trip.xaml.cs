@@ -71,7 +71,7 @@ namespace CallaVik.Templates
             if (!e.Value || !IsVisible || BindingContext == null)
                 return;
 
-            var tripViewModel = (BindingContext as TripViewModel);
+            var tripViewModel = BindingContext as TripViewModel;
 
             // Bluetooth mode needs a device that is already connected; without one the rider is
             // warned and the group goes back to the last confirmed button, or records one if none
@@ -116,7 +116,7 @@ namespace CallaVik.Templates
             if (!e.Value || !IsVisible || BindingContext == null)
                 return;
 
-            var tripViewModel = (BindingContext as TripViewModel);
+            var tripViewModel = BindingContext as TripViewModel;
 
             PermissionService.RequestGPSAccess((access) =>
             {
@@ -144,7 +144,7 @@ namespace CallaVik.Templates
             if (!e.Value || !IsVisible || BindingContext == null)
                 return;
 
-            var tripViewModel = (BindingContext as TripViewModel);
+            var tripViewModel = BindingContext as TripViewModel;
 
             // Turning off only calls into the GPS service when tracking is running; from Off or
             // Undecided nothing needs stopping and LastRadioButton stays unchanged.

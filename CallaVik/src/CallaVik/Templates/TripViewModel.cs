@@ -133,17 +133,17 @@ namespace CallaVik.Templates
                     break;
                 case CallaVik.Enums.TripMode.LiveMode:
                     TripLive = true;
-                    ModeBtTitle = $"Live";
+                    ModeBtTitle = "Live";
                     break;
                 case CallaVik.Enums.TripMode.BluetoothMode:
                     TripBluetooth = true;
-                    ModeBtTitle = $"Bluet...";
+                    ModeBtTitle = "Bluet...";
                     break;
                 // BluetoothModeOff is shown the same as BluetoothMode, and Undecided the same as
                 // Off.
                 case CallaVik.Enums.TripMode.BluetoothModeOff:
                     TripBluetooth = true;
-                    ModeBtTitle = $"Bluet...";
+                    ModeBtTitle = "Bluet...";
                     break;
                 case CallaVik.Enums.TripMode.Undecided:
                     TripOff = true;
@@ -192,9 +192,7 @@ namespace CallaVik.Templates
             {
                 // The entered value is in the user's unit. It is converted to meters before being
                 // added, because the stored totals are kept in meters.
-                var z = TripHelper.GetInMeter(number, CurrentUnit);
-                var currentTotalTrip = CurrentDevice.CurrentTotalTrip;
-                CurrentDevice.CurrentTotalTrip = currentTotalTrip + z;
+                CurrentDevice.CurrentTotalTrip += TripHelper.GetInMeter(number, CurrentUnit);
                 // Only the stored device data changes here. The shown Total updates on the next
                 // LoadSettings, either from the watch loop or a settings change.
                 AppSettingsService.SaveJsonSettings();

@@ -334,7 +334,7 @@ namespace CallaVik.Views
         }
 
         private async void OpenSwipe(object sender, EventArgs e) =>
-            await AnimationController(new AnimationController() { ElementName = "AnimateMenueClicked", Mode = Model.Mode.Start });
+            await AnimationController(new AnimationController() { ElementName = Const.ElementAnimationNamen.AnimateMenueClicked, Mode = Model.Mode.Start });
 
         /// <summary>
         /// Both the close button and menu items close the menu; only menu item taps, which are
@@ -342,7 +342,7 @@ namespace CallaVik.Views
         /// </summary>
         private async void CloseSwipe(object sender, EventArgs e)
         {
-            await AnimationController(new AnimationController() { ElementName = "AnimateMenueClicked", Mode = Model.Mode.Stop });
+            await AnimationController(new AnimationController() { ElementName = Const.ElementAnimationNamen.AnimateMenueClicked, Mode = Model.Mode.Stop });
             if (sender is StackLayout stackLayout)
                 NavigateFromMenue(stackLayout);
         }
@@ -416,7 +416,7 @@ namespace CallaVik.Views
         {
             switch (controller.ElementName)
             {
-                case "ClickConnectBT":
+                case Const.ElementAnimationNamen.ClickConnectBT:
                     // Registered with the animation service as a looping half-scale bounce on the
                     // list's Bluetooth icon instead of being awaited here.
                     controller.LoopMode = true;
@@ -428,11 +428,11 @@ namespace CallaVik.Views
                     AnimationService.RegisterForAnimation(controller);
                     return;
 
-                case "AnimateBTConnected":
+                case Const.ElementAnimationNamen.AnimateBTConnected:
                     await AnimateNormalStart(controller.RequestAccess);
                     break;
 
-                case "AnimateMenueClicked":
+                case Const.ElementAnimationNamen.AnimateMenueClicked:
                     await AnimationOpenCloseMenue(controller.Mode);
                     break;
             }
@@ -606,10 +606,6 @@ namespace CallaVik.Views
                     }
                     CurrentTemplate.IsVisible = true;
 
-                    var tis = -73d;
-
-                    var displayInfo = DeviceDisplay.MainDisplayInfo;
-
                     // Space left for the panel: 80 percent of page height minus tacho and logo,
                     // e.g. 800 * .8 - 300 - 60 = 280.
                     var available = Height * .8 - Tacho.Height - Logo.Height;
@@ -625,7 +621,7 @@ namespace CallaVik.Views
                     // room below it.
                     await Task.WhenAny(new Task[] {
                     CurrentTemplate.TranslateTo(0,0, 250, Easing.SinIn),
-                    Tacho.TranslateTo(0,tis, 250, Easing.SinIn)
+                    Tacho.TranslateTo(0,-TachoTranslatePosition, 250, Easing.SinIn)
                     });
 
                     if (CurrentTemplate == settings)
