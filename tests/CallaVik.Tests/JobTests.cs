@@ -1,4 +1,4 @@
-// What a user does with the app, from the first start to a restart, one test a job (Job01 to Job16), through the
+// What a user does with the app, from the first start to a restart, one test each, through the
 // real start program: every test runs the app as its own process (AppProcess), acts as a user on the phone stand-in
 // and reads the screen or the saved settings.
 using System;
@@ -62,7 +62,7 @@ namespace CallaVik.Tests
         }
 
         [Fact]
-        public void Job01_FirstStart_WarningThenIntro_CancelEndsApp()
+        public void FirstStart_WarningThenIntro_CancelEndsApp()
         {
             using (var app = Start())
             {
@@ -79,7 +79,7 @@ namespace CallaVik.Tests
         }
 
         [Fact]
-        public void Job02_Demo_SavedAndNextStartSkipsIntro()
+        public void Demo_SavedAndNextStartSkipsIntro()
         {
             using (var app = Start())
             {
@@ -97,7 +97,7 @@ namespace CallaVik.Tests
         }
 
         [Fact]
-        public void Job03_Search_ListsBothSensors_StopRestartSkip()
+        public void Search_ListsBothSensors_StopRestartSkip()
         {
             using var app = Start();
             app.Until(Accept, "buttonConnect");
@@ -118,7 +118,7 @@ namespace CallaVik.Tests
         }
 
         [Fact]
-        public void Job04_Connect_AsksName_RefusesEmptyOrUsedName()
+        public void Connect_AsksName_RefusesEmptyOrUsedName()
         {
             using var app = Start();
             app.Until(Accept, "buttonConnect");
@@ -151,7 +151,7 @@ namespace CallaVik.Tests
         }
 
         [Fact]
-        public void Job05_Disconnect_ForgetsModes()
+        public void Disconnect_ForgetsModes()
         {
             SavePrefs(new { }, Sensor("MYBIKE"));
             using var app = Start();
@@ -168,7 +168,7 @@ namespace CallaVik.Tests
         }
 
         [Fact]
-        public void Job06_Rename_LongPressOnKnownSensor()
+        public void Rename_LongPressOnKnownSensor()
         {
             SavePrefs(new { }, Sensor("OLDBIKE", lastDevice: false));
             using var app = Start();
@@ -183,7 +183,7 @@ namespace CallaVik.Tests
         }
 
         [Fact]
-        public void Job07_Modes_SwitchOnAndBackToOff()
+        public void Modes_SwitchOnAndBackToOff()
         {
             SavePrefs(new { DemoMode = true });
             using (var demo = StartDemo())
@@ -209,7 +209,7 @@ namespace CallaVik.Tests
         }
 
         [Fact]
-        public void Job08_Speedometer_ShowsGpsSpeedInChosenUnit()
+        public void Speedometer_ShowsGpsSpeedInChosenUnit()
         {
             AppProcess.WriteTrack(TrackFile, 300, speed: 5);
             SavePrefs(new { DemoMode = true });
@@ -220,7 +220,7 @@ namespace CallaVik.Tests
         }
 
         [Fact]
-        public void Job09_Settings_SavedAndGermanAfterRestart()
+        public void Settings_SavedAndGermanAfterRestart()
         {
             SavePrefs(new { DemoMode = true });
             using (var app = StartDemo())
@@ -249,7 +249,7 @@ namespace CallaVik.Tests
         }
 
         [Fact]
-        public void Job10_TripPanel_EditAddsMileage_ResetClearsDayTrip()
+        public void TripPanel_EditAddsMileage_ResetClearsDayTrip()
         {
             SavePrefs(new { DemoMode = true, CurrentUnit = "km/h" }, DemoDevice(total: 3000, dayTrip: 2000));
             using var app = StartDemo();
@@ -273,7 +273,7 @@ namespace CallaVik.Tests
         }
 
         [Fact]
-        public void Job11_TripMode_KeptAcrossRestart_BluetoothNeedsSensor()
+        public void TripMode_KeptAcrossRestart_BluetoothNeedsSensor()
         {
             SavePrefs(new { DemoMode = true });
             using (var app = StartDemo())
@@ -298,7 +298,7 @@ namespace CallaVik.Tests
         }
 
         [Fact]
-        public void Job12_TripTracking_LiveAndBluetooth_Reminder_DebugNotifications()
+        public void TripTracking_LiveAndBluetooth_Reminder_DebugNotifications()
         {
             AppProcess.WriteTrack(TrackFile, 300);
             // Live mode, 900 m ridden, service due at 1000 m (every 1000 m), reminders and debug notifications on.
@@ -334,7 +334,7 @@ namespace CallaVik.Tests
         }
 
         [Fact]
-        public void Job13_InfoPage_ShopByLanguage()
+        public void InfoPage_ShopByLanguage()
         {
             SavePrefs(new { DemoMode = true });
             using (var app = StartDemo())
@@ -357,7 +357,7 @@ namespace CallaVik.Tests
         }
 
         [Fact]
-        public void Job14_SideMenu_OpensClosesAndPages()
+        public void SideMenu_OpensClosesAndPages()
         {
             SavePrefs(new { DemoMode = true });
             using var app = StartDemo();
@@ -385,7 +385,7 @@ namespace CallaVik.Tests
         }
 
         [Fact]
-        public void Job15_AdminPage_TogglesSaved_ResetResets()
+        public void AdminPage_TogglesSaved_ResetResets()
         {
             SavePrefs(new { DemoMode = true });
             using var app = StartDemo();
@@ -405,7 +405,7 @@ namespace CallaVik.Tests
         }
 
         [Fact]
-        public void Job16_RestartAndResume_ReconnectAndSettingsComeBack()
+        public void RestartAndResume_ReconnectAndSettingsComeBack()
         {
             SavePrefs(new { LanguageTitle = "DE", ThemeTitle = "DARK", CurrentUnit = "km/h", LastTripMode = "LiveMode" },
                 Sensor("MYBIKE", total: 12000));
